@@ -19,7 +19,6 @@ using ManagingProfile;
 using System.Web.Profile;
 
 using FT;
-using MSMQ;
 using MSMQHandler;
 using PGRMS;
 
@@ -65,6 +64,8 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 {
                     hdGroupId.Value = Convert.ToString(Session["GroupId"]);
                 }
+                hdDealerCode.Value = Convert.ToString(Session["DealerCode"]);
+                hdGroupCode.Value = Convert.ToString(Session["GroupCode"]);
 
                 #endregion UserIDGroupID
 
