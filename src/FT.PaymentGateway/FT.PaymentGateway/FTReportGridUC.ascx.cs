@@ -1,6 +1,8 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -65,17 +67,17 @@ public partial class FTReportGridUC : UserControl
     // Mails the rendered grid to the logged-in user; Web.config's mailSettings decide the delivery.
     public void EmailReportGrid(StringWriter swReport, DataTable dtReport)
     {
+        // Mono's SmtpClient takes only the network settings from mailSettings: the delivery and sender come from the section.
+        SmtpSection smtp = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
         SmtpClient client = new SmtpClient();
-        if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+        client.DeliveryMethod = smtp.DeliveryMethod;
+        if (smtp.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
         {
-            client.PickupDirectoryLocation = Server.MapPath(client.PickupDirectoryLocation);
+            client.PickupDirectoryLocation = Server.MapPath(smtp.SpecifiedPickupDirectory.PickupDirectoryLocation);
             Directory.CreateDirectory(client.PickupDirectoryLocation);
         }
-        using (MailMessage mail = new MailMessage())
+        using (MailMessage mail = new MailMessage(smtp.From, SessionManager.GetLoggedinUser.EmailId, EmailSubject, swReport.ToString()))
         {
-            mail.To.Add(SessionManager.GetLoggedinUser.EmailId);
-            mail.Subject = EmailSubject;
-            mail.Body = swReport.ToString();
             mail.IsBodyHtml = true;
             client.Send(mail);
         }
