@@ -75,5 +75,5 @@ class Site
         return messages;
     }
 
-    public static string Log(string name) => string.Concat(Directory.GetFiles(Path.Combine(AppData, "Logs"), name + "_*.log").Select(File.ReadAllText));
+    public static string Log(string name) => string.Concat(Directory.CreateDirectory(Path.Combine(AppData, "Logs")).GetFiles(name + "_*.log").Select(f => File.ReadAllText(f.FullName)));
 }
