@@ -57,30 +57,29 @@ class TdsSession
     (byte Type, byte[] Data) Read()
     {
         var data = new MemoryStream();
-        byte type = 0;
         byte[] header = new byte[8];
         do
         {
             if (stream.ReadAtLeast(header, 8, false) < 8) return (0, null);
-            type = header[0];
             byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
             stream.ReadExactly(body);
             data.Write(body);
         } while ((header[1] & 1) == 0);
-        return (type, data.ToArray());
+        return (header[0], data.ToArray());
     }
 
+    // The reply, cut into packets of the packet size; the last one carries the EOM bit.
     void Send()
     {
         byte[] all = output.ToArray();
         output.SetLength(0);
-        int max = packetSize - 8;
-        for (int offset = 0, id = 1; offset < all.Length || offset == 0; offset += max, id++)
+        for (int offset = 0, id = 1; ; id++)
         {
-            int length = Math.Min(max, all.Length - offset);
-            bool last = offset + length >= all.Length;
+            int length = Math.Min(packetSize - 8, all.Length - offset);
+            bool last = offset + length == all.Length;
             stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)id, 0 });
             stream.Write(all, offset, length);
+            offset += length;
             if (last) break;
         }
         stream.Flush();
