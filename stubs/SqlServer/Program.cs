@@ -185,6 +185,7 @@ class TdsSession
         Match exec = Regex.Match(text, @"^\s*exec(?:ute)?\s+([\w.]+)\s*(.*?)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         string sql = exec.Success ? "SELECT * FROM " + exec.Groups[1].Value + "(" + exec.Groups[2].Value + ")" : text;
         long count = 0;
+        ushort status = 0x10;
         try
         {
             using var command = new NpgsqlCommand(sql, db, transaction);
@@ -210,12 +211,10 @@ class TdsSession
             error.Write(BVarChar(e.Routine ?? ""));
             error.Write(BitConverter.GetBytes(0));
             Token(0xAA, error.ToArray());
-            if (rpc) w.Write(new byte[] { 0x79, 0, 0, 0, 0 });
-            Done(rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0);
-            return;
+            status = 0x02;
         }
         if (rpc) w.Write(new byte[] { 0x79, 0, 0, 0, 0 });
-        Done(rpc ? (byte)0xFE : (byte)0xFD, 0x10, count);
+        Done(rpc ? (byte)0xFE : (byte)0xFD, status, status == 0x02 ? 0 : count);
     }
 
     // COLMETADATA and ROW tokens: int2/int4 -> INTN 4, int8 -> INTN 8, numeric/float -> FLTN 8, bool -> BITN, else NVARCHAR.
