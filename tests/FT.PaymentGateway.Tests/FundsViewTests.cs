@@ -93,7 +93,6 @@ public class FundsViewTests
     public void AllocatesFundsBetweenProducts()
     {
         string user = Site.NewUser(1000, 500);
-        Site.TakeQueue();
         var site = new Site().Open(user);
         site.Post(("__EVENTTARGET", "ddlMoveFrom"), ("ddlMoveFrom", "8"));
         Assert.Equal("500.00", site.Text("lblFromBalance"));
@@ -139,7 +138,6 @@ public class FundsViewTests
     public void WithdrawsWithinTheBalance()
     {
         string user = Site.NewUser(1000, 500);
-        Site.TakeQueue();
         var site = new Site().Open(user);
         site.Post(("__EVENTTARGET", "ddlWDFrom"), ("ddlWDFrom", "8"));
         Assert.Equal("500.00", site.Text("lblWDBalance"));
