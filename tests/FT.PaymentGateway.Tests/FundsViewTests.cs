@@ -111,7 +111,7 @@ public class FundsViewTests
     }
 
     [Fact]
-    public void AllocationResetsOnSelectAndRefusesZeroMoreThanTheBalanceAndAFailedMove()
+    public void AllocationResetsOnSelectAndRefusesZeroOrLessMoreThanTheBalanceAndAFailedMove()
     {
         string user = Site.NewUser(1000, 500);
         var site = new Site().Open(user);
@@ -124,6 +124,8 @@ public class FundsViewTests
         site.Post(("__EVENTTARGET", "ddlMoveFrom"), ("ddlMoveFrom", "8"));
         site.Post(("__EVENTTARGET", "ddlMoveTo"), ("ddlMoveTo", "7"));
         site.Post(("txtAllocAmount", "0"), ("btnSubmitAllocateFund", "Submit"));
+        Assert.Equal(Site.Message("PG14"), site.Text("lblMessage"));
+        site.Post(("txtAllocAmount", "-100"), ("btnSubmitAllocateFund", "Submit"));
         Assert.Equal(Site.Message("PG14"), site.Text("lblMessage"));
         site.Post(("txtAllocAmount", "500.01"), ("btnSubmitAllocateFund", "Submit"));
         Assert.Equal(Site.Message("PG11"), site.Text("lblMessage"));
@@ -163,7 +165,7 @@ public class FundsViewTests
     }
 
     [Fact]
-    public void WithdrawalRefusesWhatNothingCoversAZeroAmountAndAManagerDown()
+    public void WithdrawalRefusesWhatNothingCoversAZeroOrLessAmountAndAManagerDown()
     {
         string user = Site.NewUser(100, 500);
         var site = new Site().Open(user);
@@ -172,6 +174,8 @@ public class FundsViewTests
         Assert.Equal(Site.Message("PG26"), site.Text("lblMessage"));
         site.Post(("__EVENTTARGET", "ddlWDFrom"), ("ddlWDFrom", "8"));
         site.Post(("txtWDAmount", "0"), ("btnWDSubmit", "Submit"));
+        Assert.Equal(Site.Message("PG14"), site.Text("lblMessage"));
+        site.Post(("txtWDAmount", "-50"), ("btnWDSubmit", "Submit"));
         Assert.Equal(Site.Message("PG14"), site.Text("lblMessage"));
         Assert.Equal(2L, Site.Sql("SELECT count(*) FROM ledger WHERE \"sUserId\" = @u", ("u", user)));
 

@@ -884,7 +884,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             bUserFlag = objUser.OdinUser;
             double nBalance = Convert.ToDouble(lblFromBalance.Text);
             double nTranAmt = Convert.ToDouble(txtAllocAmount.Text);
-            if (nTranAmt == 0)
+            if (nTranAmt <= 0)
             {
                 lblMessage.CssClass = "tcR";
                 lblMessage.Text = MsgManager.GetMsgCodeValue("PG14");
@@ -946,7 +946,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                     ocmdProduct.Parameters.AddWithValue("@Amount", nTranAmt);
                     ocmdProduct.Parameters.AddWithValue("@TranReqId", strTranReqId);
                     ocmdProduct.Parameters.AddWithValue("@CreatedBy", SessionManager.GetLoggedinUser.UserId ?? string.Empty);
-                    ocmdProduct.Parameters.AddWithValue("@GroupId", hdGroupId.Value ?? string.Empty);
+                    ocmdProduct.Parameters.AddWithValue("@GroupId", objUser.GroupId ?? string.Empty);
 
                     strSQL = "Exec stp_PGInsertFundWithdrawalRequest @FromProductCode, @ToProductCode, @UserId, @Amount, @TranReqId, @CreatedBy, @GroupId";
 
@@ -1021,7 +1021,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             bUserFlag = objUser.OdinUser;
             double nBalance = Convert.ToDouble(lblWDBalance.Text);
             double nTranAmt = Convert.ToDouble(txtWDAmount.Text);
-            if (nTranAmt == 0)
+            if (nTranAmt <= 0)
             {
                 lblMessage.CssClass = "tcR";
                 lblMessage.Text = MsgManager.GetMsgCodeValue("PG14");
@@ -1098,7 +1098,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 ocmdProduct.Parameters.AddWithValue("@Amount", nDebit);
                 ocmdProduct.Parameters.AddWithValue("@TranReqId", strTranReqId);
                 ocmdProduct.Parameters.AddWithValue("@CreatedBy", objUser.UserId ?? string.Empty);
-                ocmdProduct.Parameters.AddWithValue("@GroupId", hdGroupId.Value ?? string.Empty);
+                ocmdProduct.Parameters.AddWithValue("@GroupId", objUser.GroupId ?? string.Empty);
 
                 strSQL = "Exec stp_PGInsertFundWithdrawalRequest @FromProductCode, @ToProductCode, @UserId, @Amount, @TranReqId, @CreatedBy, @GroupId";
 
@@ -1244,7 +1244,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             string strConnOdin = objUser.UserInfo.OMConString;
             string strConnWebAdmin = GenericConfigManager.WEBADMIN_CONN_STRING;
             string sCLIdRequest = objUser.UserId;
-            string sCLGroupId = hdGroupId.Value.Trim();
+            string sCLGroupId = objUser.GroupId.Trim();
             int iManagerId;
             int iProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue.ToString());
             double nPo = 0.00, nBo = 0.00;
@@ -1252,7 +1252,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             string sCheckResult = string.Empty;
             double nTransAmount = 0;
 
-            nTransAmount = Convert.ToDouble(hdbalance.Value.ToString());
+            nTransAmount = GetBalanceAmount(iProductCode);
 
             double nNetAmount = nTransAmount - Convert.ToDouble(txtWDAmount.Text.Trim().ToString());
 
