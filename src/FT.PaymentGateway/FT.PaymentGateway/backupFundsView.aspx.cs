@@ -919,7 +919,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 ocmdProduct.Transaction = sqltx;
                 try
                 {
-                    strSQL = " Exec stp_GetUniqueID " + (int)12 + " ";
+                    strSQL = " Exec stp_GetUniqueID 12 ";
                     ocmdProduct.CommandType = CommandType.Text;
                     ocmdProduct.CommandText = strSQL;
                     object tranId = ocmdProduct.ExecuteScalar();
@@ -937,7 +937,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
                     int iFromProductCode = Convert.ToInt32(ddlMoveFrom.SelectedValue.ToString());
                     int iToProductCode = Convert.ToInt32(ddlMoveTo.SelectedValue.ToString());
-                    nTranAmt = nTranAmt * (double)100;
+                    nTranAmt = nTranAmt * 100;
                     bool blnSuccess = false;
 
                     ocmdProduct.Parameters.AddWithValue("@FromProductCode", iFromProductCode);
@@ -1068,7 +1068,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             try
             {
 
-                strSQL = "Exec stp_GetUniqueID " + (int)12 + " ";
+                strSQL = "Exec stp_GetUniqueID 12 ";
                 ocmdProduct.CommandType = CommandType.Text;
                 ocmdProduct.CommandText = strSQL;
                 object tranId = ocmdProduct.ExecuteScalar();
@@ -1085,7 +1085,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 }
 
                 int iFromProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue.ToString());
-                nTranAmt = nTranAmt * (double)100;
+                nTranAmt = nTranAmt * 100;
                 double nDebit = 0.00;
                 nDebit = -1 * nTranAmt;
                 bool blnSuccess = false;
@@ -1173,7 +1173,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
         try
         {
-            byte[] arrMsgCode = BitConverter.GetBytes((Int16)iMsgCode);
+            byte[] arrMsgCode = BitConverter.GetBytes(iMsgCode);
             byte[] dealerCodeBuffer = System.Text.Encoding.ASCII.GetBytes(sDealerCode);
             byte[] dealerIDBuffer = System.Text.Encoding.ASCII.GetBytes(sDealerID);
             byte[] groupCodeBuffer = System.Text.Encoding.ASCII.GetBytes(sGroupCode);
@@ -1281,7 +1281,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                             iManagerId = Convert.ToInt32(dtProductDetail.Rows[ProdRow]["nProductCode"]);
                             double nBalance = _clsPGFundAllocation.ProductBalance(
                                 strConnOdin, sCLIdRequest, iManagerId, sCLGroupId);
-                            nBalance = nBalance / (double)100;
+                            nBalance = nBalance / 100;
                             nPo = (nBalance) + (nNetAmount); //Cascading amount
                             double nDebit; double nCredit; string sProductCode;
                             if (nPo >= 0)
@@ -1404,7 +1404,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                                 int iManagerId1 = Convert.ToInt32(dtProductDetail.Rows[ProdRow + 1]["nProductCode"].ToString());
                                 double nBal = _clsPGFundAllocation.ProductBalance(
                                 strConnOdin, sCLIdRequest, iManagerId1, sCLGroupId);
-                                nBal = nBal / (double)100;
+                                nBal = nBal / 100;
                                 nBo = nBal + nPo;
 
                                 if (nBo >= 0)
