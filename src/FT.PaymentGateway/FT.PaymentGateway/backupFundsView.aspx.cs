@@ -731,7 +731,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 {
                     string sHTML = dt.Rows[0][1].ToString();
                     CustArea11 = (HtmlGenericControl)this.FindControl("CustArea11Alloc");
-                    CustArea11.InnerHtml = sHTML.ToString();
+                    CustArea11.InnerHtml = sHTML;
 
                 }
             }
@@ -825,7 +825,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 {
                     string sHTML = dt.Rows[0][1].ToString();
                     CustArea12 = (HtmlGenericControl)this.FindControl("CustArea12Withdrawal");
-                    CustArea12.InnerHtml = sHTML.ToString();
+                    CustArea12.InnerHtml = sHTML;
 
                 }
             }
@@ -894,7 +894,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             if (nTranAmt > nBalance)
             {
                 lblMessage.CssClass = "tcR";
-                lblMessage.Text = MsgManager.GetMsgCodeValue("PG11").ToString();
+                lblMessage.Text = MsgManager.GetMsgCodeValue("PG11");
                 txtAllocAmount.Focus();
                 return;
             }
@@ -935,8 +935,8 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                         strManagerId = Id.ToString();
                     }
 
-                    int iFromProductCode = Convert.ToInt32(ddlMoveFrom.SelectedValue.ToString());
-                    int iToProductCode = Convert.ToInt32(ddlMoveTo.SelectedValue.ToString());
+                    int iFromProductCode = Convert.ToInt32(ddlMoveFrom.SelectedValue);
+                    int iToProductCode = Convert.ToInt32(ddlMoveTo.SelectedValue);
                     nTranAmt = nTranAmt * 100;
                     bool blnSuccess = false;
 
@@ -1084,7 +1084,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                     strManagerId = Id.ToString();
                 }
 
-                int iFromProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue.ToString());
+                int iFromProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue);
                 nTranAmt = nTranAmt * 100;
                 double nDebit = 0.00;
                 nDebit = -1 * nTranAmt;
@@ -1246,7 +1246,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             string sCLIdRequest = objUser.UserId;
             string sCLGroupId = objUser.GroupId.Trim();
             int iManagerId;
-            int iProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue.ToString());
+            int iProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue);
             double nPo = 0.00, nBo = 0.00;
             string sUniqueReferenceNo = string.Empty;
             string sCheckResult = string.Empty;
@@ -1254,7 +1254,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
             nTransAmount = GetBalanceAmount(iProductCode);
 
-            double nNetAmount = nTransAmount - Convert.ToDouble(txtWDAmount.Text.Trim().ToString());
+            double nNetAmount = nTransAmount - Convert.ToDouble(txtWDAmount.Text.Trim());
 
             if ((nNetAmount < 0))
             {
@@ -1276,7 +1276,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 {
                     for (int ProdRow = 0; ProdRow < dtProductDetail.Rows.Count; ProdRow++)
                     {
-                        if (ddlWDFrom.SelectedValue.ToString() != dtProductDetail.Rows[ProdRow]["nProductCode"].ToString().Trim())
+                        if (ddlWDFrom.SelectedValue != dtProductDetail.Rows[ProdRow]["nProductCode"].ToString().Trim())
                         {
                             iManagerId = Convert.ToInt32(dtProductDetail.Rows[ProdRow]["nProductCode"]);
                             double nBalance = _clsPGFundAllocation.ProductBalance(
@@ -1300,7 +1300,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                                     {
                                         nDebit = nNetAmount;
                                         nCredit = (-1 * nTransAmount);
-                                        sProductCode = ddlWDFrom.SelectedValue.ToString();
+                                        sProductCode = ddlWDFrom.SelectedValue;
                                     }
 
                                     string strTranId;
