@@ -169,13 +169,9 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             }
 
             #region hide allocate fund and withdraw fund if perm not applicable
-            DataTable dtProduct = new DataTable();
-            DataTable dtProductWithdraw = new DataTable(); 
-            DataTable dtErr = new DataTable();
-
             User objUser = SessionManager.GetLoggedinUser;
-            dtProduct = Reports.GetProducts(GenericConfigManager.PG_CONN_STRING, "non_odinuser");
-            dtProductWithdraw = Reports.GetWithdrawProducts(GenericConfigManager.PG_CONN_STRING, "non_odinuser");
+            DataTable dtProduct = Reports.GetProducts(GenericConfigManager.PG_CONN_STRING, "non_odinuser");
+            DataTable dtProductWithdraw = Reports.GetWithdrawProducts(GenericConfigManager.PG_CONN_STRING, "non_odinuser");
           
             Dictionary<string, string> dictAllowedProducts = new Dictionary<string, string>(objUser.ProductsAllowed);
           
@@ -292,8 +288,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
                 for (int i = 0; i < e.Row.Cells.Count; i++)
                 {
-                    string sValue = ResourceManager.GetCultureSpecificNames(e.Row.Cells[i].Text);
-                    e.Row.Cells[i].Text = sValue;
+                    e.Row.Cells[i].Text = ResourceManager.GetCultureSpecificNames(e.Row.Cells[i].Text);
                 }
             }
             if (e.Row.RowType == DataControlRowType.DataRow)
@@ -404,7 +399,6 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
     {
         try
         {
-            DataTable dtToProduct = new DataTable();
             if (ddlMoveFrom.SelectedValue.Trim() != "0")
             {
                 lblFromBalance.Text = GetBalanceAmount(Convert.ToInt32(ddlMoveFrom.SelectedValue))
@@ -444,12 +438,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
                     System.Collections.IEnumerator enumerator = dtProductMasterToProduct.Select(sb.ToString()).GetEnumerator();
 
-                    if (dtToProduct == null)
-                    {
-                        dtToProduct = new DataTable();
-                    }
-
-                    dtToProduct = dtProductMasterToProduct.Clone();
+                    DataTable dtToProduct = dtProductMasterToProduct.Clone();
 
                     while (enumerator.MoveNext())
                     {
@@ -649,7 +638,6 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
         {
             User objUser = SessionManager.GetLoggedinUser;
 
-            DataTable dtToProduct = null;
             Database database = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true);
             DataTable dtProductMaster = database.ExecuteDataSet
                ("stp_GetFromProductMaster", "C").Tables[0];
@@ -680,11 +668,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
                 System.Collections.IEnumerator enumerator = dtProductMaster.Select(sb.ToString()).GetEnumerator();
 
-                if (dtToProduct == null)
-                {
-                    dtToProduct = new DataTable();
-                }
-                dtToProduct = dtProductMaster.Clone();
+                DataTable dtToProduct = dtProductMaster.Clone();
 
                 while (enumerator.MoveNext())
                 {
@@ -725,8 +709,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
             if (this.FindControl("CustArea11Alloc") != null)
             {
-                DataTable dt = new DataTable();
-                dt = GenericMethods.GetDisclaimerDetails("FundAllocation");
+                DataTable dt = GenericMethods.GetDisclaimerDetails("FundAllocation");
                 if (dt.Rows.Count >= 1)
                 {
                     string sHTML = dt.Rows[0][1].ToString();
@@ -747,7 +730,6 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
         try
         {
             User objUser = SessionManager.GetLoggedinUser;
-            DataTable dtFromProduct = null;
             Database database = DatabaseFactory.CreateDatabase(GenericConfigManager.PG_CONN_STRING, true);
             DataTable dtProductMaster = database.ExecuteDataSet
                ("stp_PGGetWithdrawProductMaster", "C").Tables[0];
@@ -778,11 +760,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
                 System.Collections.IEnumerator enumerator = dtProductMaster.Select(sb.ToString()).GetEnumerator();
 
-                if (dtFromProduct == null)
-                {
-                    dtFromProduct = new DataTable();
-                }
-                dtFromProduct = dtProductMaster.Clone();
+                DataTable dtFromProduct = dtProductMaster.Clone();
 
                 while (enumerator.MoveNext())
                 {
@@ -819,8 +797,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
             if (this.FindControl("CustArea12Withdrawal") != null)
             {
-                DataTable dt = new DataTable();
-                dt = GenericMethods.GetDisclaimerDetails("FundWithdrawal");
+                DataTable dt = GenericMethods.GetDisclaimerDetails("FundWithdrawal");
                 if (dt.Rows.Count >= 1)
                 {
                     string sHTML = dt.Rows[0][1].ToString();
@@ -870,8 +847,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
         {
             for (int i = 0; i < e.Row.Cells.Count; i++)
             {
-                string sValue = ResourceManager.GetCultureSpecificNames(e.Row.Cells[i].Text);
-                e.Row.Cells[i].Text = sValue;
+                e.Row.Cells[i].Text = ResourceManager.GetCultureSpecificNames(e.Row.Cells[i].Text);
             }
         }
     }
@@ -1086,8 +1062,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
 
                 int iFromProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue);
                 nTranAmt = nTranAmt * 100;
-                double nDebit = 0.00;
-                nDebit = -1 * nTranAmt;
+                double nDebit = -1 * nTranAmt;
                 bool blnSuccess = false;
 
                 FT.iNetNet.CommonMethods.GetAllExchangeCombinedPeriodicity(objUser.UserId, objUser.ManagerVersion);
@@ -1221,9 +1196,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             short iMsgCode = 30180;
             string strTranReqID = "";
             int iRequestType = 7;
-            string strTimeStamp;
-            DateTime MyDateTime = DateTime.Now;
-            strTimeStamp = MyDateTime.ToString("ddMMyyHHmmss");
+            string strTimeStamp = DateTime.Now.ToString("ddMMyyHHmmss");
             strTranReqID = sCLIdRequest.Trim() + "-" + iRequestType.ToString() + "-" + strTimeStamp.Trim();
 
             if (strTranReqID.Trim() != "")
@@ -1248,17 +1221,13 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
             int iManagerId;
             int iProductCode = Convert.ToInt32(ddlWDFrom.SelectedValue);
             double nPo = 0.00, nBo = 0.00;
-            string sUniqueReferenceNo = string.Empty;
             string sCheckResult = string.Empty;
-            double nTransAmount = 0;
-
-            nTransAmount = GetBalanceAmount(iProductCode);
+            double nTransAmount = GetBalanceAmount(iProductCode);
 
             double nNetAmount = nTransAmount - Convert.ToDouble(txtWDAmount.Text.Trim());
 
             if ((nNetAmount < 0))
             {
-                DataTable dtProductDetail = new DataTable();
                 string _MakerWebAdmin = "Y";
 
 
@@ -1269,7 +1238,7 @@ public partial class PG_FundsView : FT.PaymentGateway.BasePage
                 }
 
 
-                dtProductDetail = _clsPGFundAllocation.PGPrioritySettings(
+                DataTable dtProductDetail = _clsPGFundAllocation.PGPrioritySettings(
                 strConnPG, sCLIdRequest, _MakerWebAdmin, sCLGroupId);
 
                 if (dtProductDetail.Rows.Count > 0)
